@@ -95,10 +95,10 @@ namespace CLI_GUI
                                     // it says 3, after the 4th it says 1. nSquilli is bumped only
                                     // after this block, so it holds the number of earlier rings.
                                     synth.SpeakAsync(Convert.ToString(4 - nSquilli));
-                                    // True while handling the 5th ring edge. The relay line is
+                                    // True while handling the 4th ring edge. The relay line is
                                     // raised and the timeout is stretched to 10 s so the relay is
                                     // held on until the caller gives up; the tick lowers it again.
-                                    if (nSquilli == 4)
+                                    if (nSquilli == 3)
                                     {
                                         myFtdiDevice.SetRTS(true);           // Linea per comando relay
                                         tmrSquilli.Interval = 10000;
