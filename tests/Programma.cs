@@ -17,6 +17,7 @@ namespace CLI_GUI.Tests
         public readonly string Linea = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".txt");
         public volatile Form1 Finestra;
         readonly StringWriter stampato = new StringWriter();
+        readonly TextWriter uscita;
         readonly TextWriter console = Console.Out;
         readonly Thread filo;
 
@@ -26,7 +27,7 @@ namespace CLI_GUI.Tests
                 File.WriteAllText(Linea, "");
             Environment.SetEnvironmentVariable("FTDI_LINE", Linea);
             Directory.SetCurrentDirectory(cartella ?? AppDomain.CurrentDomain.BaseDirectory);
-            Console.SetOut(TextWriter.Synchronized(stampato));
+            Console.SetOut(uscita = TextWriter.Synchronized(stampato));
             filo = new Thread(() => Application.Run(Finestra = new Form1()));
             filo.SetApartmentState(ApartmentState.STA);
             filo.Start();
@@ -45,7 +46,7 @@ namespace CLI_GUI.Tests
         // Righe stampate: frasi pronunciate e cambi di DTR e RTS.
         public string[] Stampato
         {
-            get { return stampato.ToString().Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries); }
+            get { lock (uscita) return stampato.ToString().Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries); }
         }
 
         public int Conta(string riga)
