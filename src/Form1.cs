@@ -216,6 +216,7 @@ namespace CLI_GUI
                 synth.SpeakAsync("Chiamata rifiutata"); 
                 ChiamataAnonima = false;
                 myFtdiDevice.SetRTS(false);           // Linea per comando relay
+                tmrSquilli.Interval = 7000;           // Torna all'attesa normale di fine chiamata
             }
             // abilitiamo la ricezione dal FTDI
             myFtdiDevice.SetEventNotification((uint)FTDI.FT_EVENTS.FT_EVENT_MODEM_STATUS, ReceivedDataEvent);
@@ -246,6 +247,7 @@ namespace CLI_GUI
                        switch (MsgCLI[k++])
                        {
                            case 0x01:                    // Completano date e ora non utilizzati
+                           default:                      // Altri parametri (es. nome) saltati per intero
                                {
                                    len = MsgCLI[k++];
                                    k = (k + len);
