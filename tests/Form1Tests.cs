@@ -79,7 +79,7 @@ namespace CLI_GUI.Tests
                 programma.Collegato();
                 programma.Squillo();
                 // Il nome (tipo 0x07, lunghezza 2), che il programma non usa, precede il numero.
-                programma.Scrivi(Programma.Trama(new byte[] { 0x07, 0x02, (byte)'E', (byte)'d', 0x02, 10 }.Concat("0555111222".Select(c => (byte)c)).ToArray()));
+                programma.Scrivi(Programma.Numero("0555111222", 0x07, 0x02, (byte)'E', (byte)'d'));
                 programma.Attendi(() => programma.Monitor.Contains("Numero chiamante: 0555111222"), 3);
                 Assert.Equal(1, programma.Conta("Chiamata dal numero 0555111222"));
             }

@@ -59,7 +59,8 @@ namespace CLI_GUI.Tests
             DateTime limite = DateTime.Now.AddSeconds(secondi);
             while (!condizione())
             {
-                Assert.True(DateTime.Now < limite, "Condizione non raggiunta. Stampato:\n" + stampato);
+                if (DateTime.Now >= limite)
+                    Assert.Fail("Condizione non raggiunta. Stampato:\n" + string.Join("\n", Stampato));
                 Thread.Sleep(50);
             }
         }
@@ -93,9 +94,10 @@ namespace CLI_GUI.Tests
             return "D " + string.Join(" ", trama.Concat(new[] { (byte)check }).Select(b => b.ToString("X2")));
         }
 
-        public static string Numero(string cifre)
+        // Trama con il numero (tipo 0x02), dopo gli eventuali parametri "prima".
+        public static string Numero(string cifre, params byte[] prima)
         {
-            return Trama(new byte[] { 0x02, (byte)cifre.Length }.Concat(cifre.Select(c => (byte)c)).ToArray());
+            return Trama(prima.Concat(new byte[] { 0x02, (byte)cifre.Length }).Concat(cifre.Select(c => (byte)c)).ToArray());
         }
 
         public void Dispose()
