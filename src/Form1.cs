@@ -224,11 +224,11 @@ namespace CLI_GUI
         }
 
         /// <summary>
-        /// Runs on the UI thread through BeginInvoke. StatoMSg is 0 for a good frame, 1 for a bad
+        /// Runs on the UI thread through BeginInvoke. StatoMsg is 0 for a good frame, 1 for a bad
         /// checksum, 2 for a call with no frame, and 3 for the ring total of a finished call, which
         /// is in MsgCLI[0].
         /// </summary>
-        private void MessaggioCLIArrivato(int StatoMSg, byte[] MsgCLI)
+        private void MessaggioCLIArrivato(int StatoMsg, byte[] MsgCLI)
         {
            uint k = 0,
                 len = 0;
@@ -236,7 +236,7 @@ namespace CLI_GUI
 
             myFtdiDevice.SetDTR(false);          // Per caso io non lo avevo attivato, ma VSCOM lo attiva
 
-           switch (StatoMSg)
+           switch (StatoMsg)
            {
                case 0:              // Esito positivo della lettura, abbiamo quindi messaggio CLI
                    k = 0;
