@@ -352,7 +352,7 @@ namespace CLI_GUI
             if (ftStatus == FTDI.FT_STATUS.FT_OK)
             {
                 myFtdiDevice.SetDTR(false);
-                // Abilita la ricezione a 1200 Bout, 8 bit dati, nessuna parit√†, 1 bit di stop
+                // Abilita la ricezione a 1200 Bout, 8 bit dati, nessuna parità, 1 bit di stop
                 ftStatus = myFtdiDevice.SetBaudRate(1200);
                 if (ftStatus != FTDI.FT_STATUS.FT_OK)
                     return ftStatus;
@@ -399,7 +399,7 @@ namespace CLI_GUI
             if (ftStatus == FTDI.FT_STATUS.FT_OK)
             {
                 myFtdiDevice.SetDTR(false);
-                // Abilita la ricezione a 1200 Bout, 8 bit dati, nessuna parit√†, 1 bit di stop
+                // Abilita la ricezione a 1200 Bout, 8 bit dati, nessuna parità, 1 bit di stop
                 ftStatus = myFtdiDevice.SetBaudRate(1200);
                 if (ftStatus != FTDI.FT_STATUS.FT_OK)
                     return ftStatus;
