@@ -250,7 +250,7 @@ namespace CLI_GUI
                            default:                      // Altri parametri (es. nome) saltati per intero
                                {
                                    len = MsgCLI[k++];
-                                   k = (k + len);
+                                   k = k + len;
                                    break;
                                }
                            case 0x02:
@@ -480,9 +480,7 @@ namespace CLI_GUI
         }
         private void ScriviSuMonitor(string inMsg)
         {
-            String strAStampare = "";
-                strAStampare = strAStampare + inMsg;
-                lboxMonitor.Items.Add(strAStampare);
+                lboxMonitor.Items.Add(inMsg);
                 // Holds the list at 49 entries by dropping the oldest after each add.
                 if (lboxMonitor.Items.Count == 50)
                     lboxMonitor.Items.RemoveAt(0);
