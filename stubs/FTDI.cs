@@ -19,7 +19,7 @@ namespace FTD2XX_NET
     {
         public enum FT_STATUS { FT_OK = 0, FT_DEVICE_NOT_FOUND = 2, FT_DEVICE_NOT_OPENED = 3 }
         public enum FT_EVENTS : uint { FT_EVENT_RXCHAR = 1, FT_EVENT_MODEM_STATUS = 2 }
-        public enum FT_PURGE : uint { FT_PURGE_RX = 1, FT_PURGE_TX = 2 }
+        public enum FT_PURGE : uint { FT_PURGE_RX = 1 }
         public enum FT_DATA_BITS : byte { FT_BITS_8 = 8 }
         public enum FT_STOP_BITS : byte { FT_STOP_BITS_1 = 0 }
         public enum FT_PARITY : byte { FT_PARITY_NONE = 0 }
